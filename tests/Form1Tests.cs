@@ -56,21 +56,75 @@ namespace Aras.Tools.Sdns.Tests
 		}
 
 		[Fact]
-		public void StartShowsTheWindow()
+		public void StartShowsTheWindowAndWritesTheScript()
 		{
 			using (Form1 form = new Form1())
 			{
 				Assert.Equal("Set .NET Security", form.Text);
 				Assert.NotNull(form.Icon);
 			}
+			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sdns.txt");
+			Assert.Equal(File.ReadAllLines(script), File.ReadAllLines("sdns.bat"));
 		}
 
 		[Fact]
-		public void CloseClosesTheWindow()
+		public void OkWithValidUrlSkipsMissingRuntimes()
+		{
+			using (Form1 form = ShowForm("http://server/app/"))
+			{
+				Assert.Empty(Click(form, "okBtn"));
+				Assert.True(form.Controls["urlTB"].Enabled && form.Controls["okBtn"].Enabled && form.Controls["closeBtn"].Enabled);
+				Assert.Equal(string.Empty, ((StatusBar)form.Controls["statusBar"]).Panels[0].Text);
+			}
+		}
+
+		[Fact]
+		public void OkRefusesEmptyMalformedAndUnsafeUrls()
+		{
+			foreach (string url in new string[] { " ", "not a url", "http://server/a&b/" })
+			{
+				using (Form1 form = ShowForm(url))
+				{
+					Assert.Equal(new string[] { "Error" }, Click(form, "okBtn"));
+				}
+			}
+		}
+
+		[Fact]
+		public void CheckResultReadsTheLog()
+		{
+			using (Form1 form = new Form1())
+			{
+				MethodInfo checkResult = typeof(Form1).GetMethod("CheckResult", BindingFlags.Instance | BindingFlags.NonPublic);
+				Func<string, StringBuilder, bool> check = (log, sb) =>
+				{
+					if (log != null)
+					{
+						File.WriteAllText("sdns.NET 2.0.log", log);
+					}
+					return (bool)checkResult.Invoke(form, new object[] { "2.0", sb });
+				};
+				StringBuilder errors = new StringBuilder();
+				Assert.True(check("Removed code group from the Machine level.\nSuccess\nAdded union code group with \"-url\" membership condition to the Machine level.\nSuccess\n", errors));
+				Assert.False(check("Added union code group with \"-url\" membership condition to the Machine level.\n\n", errors));
+				Assert.Equal(string.Empty, errors.ToString());
+				Assert.False(check("ERROR: Not a valid membership condition\n", errors));
+				Assert.Equal("ERROR: Not a valid membership condition", errors.ToString());
+				File.Delete("sdns.NET 2.0.log");
+				errors.Length = 0;
+				Assert.False(check(null, errors));
+				Assert.StartsWith("Failed to read from the log file", errors.ToString());
+			}
+		}
+
+		[Fact]
+		public void CloseDeletesTheScriptAndClosesTheWindow()
 		{
 			Form1 form = ShowForm(string.Empty);
+			Assert.True(File.Exists("sdns.bat"));
 			Assert.Empty(Click(form, "closeBtn"));
 			Assert.True(form.IsDisposed);
+			Assert.False(File.Exists("sdns.bat"));
 		}
 	}
 }

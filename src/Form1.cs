@@ -181,6 +181,7 @@ namespace Aras.Tools.Sdns
 					writer.WriteLine(process.StandardOutput.ReadToEnd());
 				}
 			}
+			process.Dispose();
 			StringBuilder sb = new StringBuilder();
 			if (!this.CheckResult(dnet, sb))
 			{

@@ -164,11 +164,11 @@ namespace Aras.Tools.Sdns
 
 		private void setSecurity(string dnet)
 		{
-			string str2 = this.urlTB.Text.Trim();
-			string str3 = string.Format("{0} {1} {1}", dnet, str2);
-			string str4 = Path.Combine(Directory.GetCurrentDirectory(), "sdns.bat");
+			string url = this.urlTB.Text.Trim();
+			string arguments = string.Format("{0} {1} {1}", dnet, url);
+			string batPath = Path.Combine(Directory.GetCurrentDirectory(), "sdns.bat");
 			Process process = new Process {
-				StartInfo = { FileName = str4, Arguments = str3, UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true }
+				StartInfo = { FileName = batPath, Arguments = arguments, UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true }
 			};
 			process.Start();
 			using (StreamWriter writer = File.CreateText(this.GetLogPath(dnet)))
@@ -205,23 +205,23 @@ namespace Aras.Tools.Sdns
 			{
 				using (StreamReader reader = new StreamReader(logPath))
 				{
-					string str2;
-					while ((str2 = reader.ReadLine()) != null)
+					string line;
+					while ((line = reader.ReadLine()) != null)
 					{
-						str2 = str2.Trim();
+						line = line.Trim();
 						// A removal or addition line counts as passed only when the very next line
 						// reads "Success"; a missing next line also fails.
-						if (str2.StartsWith("Removed code group") || str2.StartsWith("Added union code group"))
+						if (line.StartsWith("Removed code group") || line.StartsWith("Added union code group"))
 						{
-							str2 = reader.ReadLine();
-							if ((str2 == null) || (str2.Trim() != "Success"))
+							line = reader.ReadLine();
+							if ((line == null) || (line.Trim() != "Success"))
 							{
 								return false;
 							}
 						}
-						else if (str2.ToLower().StartsWith("error"))
+						else if (line.ToLower().StartsWith("error"))
 						{
-							sb.Append(str2);
+							sb.Append(line);
 							return false;
 						}
 					}

@@ -109,16 +109,16 @@ namespace Aras.Tools.Sdns
 			{
 				Cursor.Current = Cursors.WaitCursor;
 				this.SetControlState(false);
-				foreach (string str in this.dotNetVersions)
+				foreach (string version in this.dotNetVersions)
 				{
 					// caspol.exe is looked up in the Framework folder beside the system directory;
 					// a runtime without it is skipped silently.
-					if (File.Exists(Path.Combine(Environment.SystemDirectory, string.Format(@"../Microsoft.NET/Framework/v{0}/caspol.exe", str))))
+					if (File.Exists(Path.Combine(Environment.SystemDirectory, string.Format(@"../Microsoft.NET/Framework/v{0}/caspol.exe", version))))
 					{
-						this.statusBarPanel1.Text = string.Format("\tSetting security setting for .NET {0}", str.Substring(0, 3));
+						this.statusBarPanel1.Text = string.Format("\tSetting security setting for .NET {0}", version.Substring(0, 3));
 						// Only the major.minor prefix is passed on, e.g. "2.0.50727" becomes
 						// "2.0"; it also names the log file.
-						this.setSecurity(str.Substring(0, 3));
+						this.setSecurity(version.Substring(0, 3));
 					}
 				}
 				this.statusBarPanel1.Text = string.Empty;
@@ -137,15 +137,15 @@ namespace Aras.Tools.Sdns
 
 		private bool CheckURL()
 		{
-			string str = this.urlTB.Text.Trim();
-			if (str.Length == 0)
+			string url = this.urlTB.Text.Trim();
+			if (url.Length == 0)
 			{
 				MessageBox.Show("URL is not set. Please set it and try again.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return false;
 			}
 			try
 			{
-				new Uri(str, true);
+				new Uri(url, true);
 			}
 			catch (Exception exception)
 			{
@@ -154,7 +154,7 @@ namespace Aras.Tools.Sdns
 			}
 			// CheckURL rejects characters the command interpreter treats specially, because the
 			// URL is placed unquoted on the batch file's command line.
-			if (str.IndexOfAny(new char[] { '&', '|', '<', '>', '^', '"', '%', '(', ')', ' ' }) >= 0)
+			if (url.IndexOfAny(new char[] { '&', '|', '<', '>', '^', '"', '%', '(', ')', ' ' }) >= 0)
 			{
 				MessageBox.Show("The URL contains characters that are not allowed. Please try again.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return false;
@@ -263,10 +263,10 @@ namespace Aras.Tools.Sdns
 				{
 					using (StreamReader reader = new StreamReader(manifestResourceStream))
 					{
-						string str;
-						while ((str = reader.ReadLine()) != null)
+						string line;
+						while ((line = reader.ReadLine()) != null)
 						{
-							writer.WriteLine(str);
+							writer.WriteLine(line);
 						}
 					}
 				}
